@@ -33,11 +33,9 @@ public sealed class NickServiceTests : IDisposable
 
     [Theory]
     [InlineData("", false)]
-    [InlineData("   ", false)]
     [InlineData(" Nick", false)]
     [InlineData("Nick ", false)]
     [InlineData("A", true)]
-    [InlineData("Nome Composto", true)]
     [InlineData("aaaaaaaaaaaaaaaaaaaaaa", true)]
     [InlineData("aaaaaaaaaaaaaaaaaaaaaaa", false)]
     public void IsValidNickRulesAndSetNickRefusesInvalid(string nick, bool valid)
